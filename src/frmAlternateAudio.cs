@@ -37,6 +37,9 @@ namespace Earful
 
         public Settings settings { get; set; }
 
+        // Driver strings for PlayAudio, in list order; both boxes list the same devices.
+        public List<String> weGuids;
+
         private void button2_Click(object sender, EventArgs e)
         {
             DialogResult = DialogResult.Cancel;
@@ -69,7 +72,7 @@ namespace Earful
 
         private int PopulateDrivers(ComboBox cbAudio, int sel)
         {
-            var weGuids = new List<String>(); // Keep track of guids
+            weGuids = new List<String>(); // Keep track of guids
             NAudio.CoreAudioApi.MMDevice defaultDev = null;
             // If any WASAPI call throws, ASIO entries already added stay, and DirectSound listing
             // still runs below.

@@ -68,7 +68,12 @@ namespace Earful
         private ManualResetEvent evStart = new ManualResetEvent(false);
 
         private MathNet.Numerics.Distributions.Normal normalDist = new MathNet.Numerics.Distributions.Normal();
-        private Mutex mut = new Mutex(false, "Earful::Sync");
+        // How many players of this process sound: the first takes the named semaphore and the
+        // last gives it back. Not a Mutex: the first buffers are read on the thread that starts
+        // the output and the rest on the output's own thread.
+        private static int sounding;
+        private static Semaphore mut = new Semaphore(1, 1, "Earful::Sync");
+        private bool holding;
         /// <summary>
         /// vol is a linear gain. f0 &gt; 0 adds an alternate reference tone at f0 with gain v0.
         /// </summary>
@@ -292,20 +297,12 @@ namespace Earful
                 if (referenceDevice)        // second device is always inverted pulse
                 {
                     pulse ^= 1;
-                    // A named system mutex is held while this end sounds, so that two processes
-                    // using it take turns. Edges that start sound acquire it and edges that stop
-                    // sound release it.
+                    // A named system semaphore is held while this end sounds, so that two
+                    // processes using it take turns. Edges that start sound acquire it and edges
+                    // that stop sound release it.
                     if (prev_pulse != pulse)
                     {
-                        if (pulse == 1)
-                        {
-                            try
-                            {
-                                mut.WaitOne();
-                            }
-                            catch { /* just eat it */ }
-                        }
-                        else mut.ReleaseMutex();
+                        Turn(pulse == 1);
 
                         bRef = !bRef;
                         
@@ -318,18 +315,10 @@ namespace Earful
                 }
                 else if (prev_pulse != pulse)
                 {
-                    if (pulse == 1)
-                    {
-                        try
-                        {
-                            mut.WaitOne();
-                        }
-                        catch { /* just eat it */ }
-                    }
-                    else mut.ReleaseMutex();
+                    Turn(pulse == 1);
                 }
  
-                // With pulsing off the tone is always on, but the mutex above still follows the
+                // With pulsing off the tone is always on, but the turn above still follows the
                 // pulse timing.
                 if(!pulsed)
                 {
@@ -412,10 +401,28 @@ namespace Earful
             return samps;
         }
 
+        // Takes the turn when this end starts to sound and gives it back when it stops, once
+        // each: while muted the same edge is seen again at every sample.
+        private void Turn(bool on)
+        {
+            lock (mut)
+            {
+                if (on == holding)
+                    return;
+                holding = on;
+                if (on && sounding++ == 0)
+                    mut.WaitOne();
+                else if (!on && --sounding == 0)
+                    mut.Release();
+            }
+        }
+
         internal void Stop()
         {
-            // Checked in Read, which then reports 0 bytes so the output ends.
+            // Checked in Read, which then reports 0 bytes so the output ends. A held turn is
+            // given back, or another process would wait for it for ever.
             stopEvent = true;
+            Turn(false);
         }
     }
 

@@ -85,7 +85,6 @@ namespace Earful
             old_freq = 0;
             old_rate = 0;
             volMultiplier = vol;
-            freq = (int)f;
             sampleRate = (int)sampleR;
             blend = false;
 

@@ -343,6 +343,10 @@ namespace Earful
                         f = freq0;
                         v = vol0;      
                     }
+                    else{
+                        f = freq;
+                        v = volMultiplier;
+                    }
                 }
 
                 // Each edge restarts the crossfade from the last tone's settings; while muted,

@@ -38,6 +38,24 @@ namespace Earful.Tests
         }
 
         [Fact]
+        public void LoadListsTheDevicesInBothBoxesAtTheSavedPositions()
+        {
+            var settings = new Settings { refdriver = 1, driver = 0 };
+            using (var form = Open(settings, null))
+            {
+                var reference = (ComboBox)form.Controls["cbAudio1"];
+                var test = (ComboBox)form.Controls["cbAudio2"];
+                Assert.Equal(2, reference.Items.Count);
+                Assert.Equal(2, test.Items.Count);
+                Assert.StartsWith("[DS] Stand-in Headphones", reference.Text);
+                Assert.StartsWith("[DS] Stand-in Speakers", test.Text);
+                Press(form, "pbOK");
+                Assert.Equal(1, settings.refdriver);
+                Assert.Equal(0, settings.driver);
+            }
+        }
+
+        [Fact]
         public void CancelChangesNothing()
         {
             var settings = new Settings { refdriver = 7, driver = 8, wasapiExclusive = true };

@@ -72,9 +72,9 @@ namespace Earful
                 // dB to linear amplitude, e.g. -20 dB gives 10^(-1) = 0.1 and 0 dB gives 1.0.
                 double v = Math.Pow(10, vol / 20.0);
 
-                // Only the DirectSound and ASIO outputs are checked here, so a running WASAPI
-                // output still takes this branch and builds a new output.
-                if(waveOut == null && asioOut == null)
+                // A new output is built only when none of the three is open; otherwise the
+                // players of the open one are retuned below.
+                if(waveOut == null && asioOut == null && wasapiOut == null)
                 {
                     // Created before the driver is known so that the metering chain below has a
                     // source; each backend branch replaces it.

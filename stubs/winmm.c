@@ -17,7 +17,6 @@
 
 #define MMSYSERR_BADDEVICEID 2
 #define MMSYSERR_INVALHANDLE 5
-#define MMSYSERR_INVALPARAM 11
 #define WHDR_DONE 1
 #define WHDR_PREPARED 2
 #define WHDR_INQUEUE 16
@@ -66,10 +65,7 @@ uint32_t waveOutGetDevCaps(intptr_t id, unsigned char *caps, uint32_t size)
     int device = device_of(id);
     if (device < 0)
         return MMSYSERR_BADDEVICEID;
-    if (size < 100)
-        return MMSYSERR_INVALPARAM;
     memset(caps, 0, 100);
-    caps[2] = (unsigned char)(device + 1);          /* product id */
     strncpy((char *)caps + 8, names[device], 31);   /* name */
     caps[44] = 2;                                   /* channels */
     memcpy(caps + 68, "winmm stand-in", 14);        /* product GUID, one a device */
@@ -172,8 +168,6 @@ uint32_t waveOutUnprepareHeader(wave *w, header *h, uint32_t size)
 
 uint32_t waveOutWrite(wave *w, header *h, uint32_t size)
 {
-    if (!w)
-        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&w->lock);
     h->flags = (h->flags & ~WHDR_DONE) | WHDR_INQUEUE;
     h->next = NULL;
@@ -190,8 +184,6 @@ uint32_t waveOutWrite(wave *w, header *h, uint32_t size)
 /* Hands back every queued buffer at once, from the calling thread. */
 uint32_t waveOutReset(wave *w)
 {
-    if (!w)
-        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&w->lock);
     header *h = w->head;
     w->head = w->tail = NULL;

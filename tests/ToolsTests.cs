@@ -29,6 +29,7 @@ namespace Earful.Tests
             Func<double[], double[]> high = x => { AudioTools.HPFilter(ref x, Rate, 1000); return x; };
             Func<double[], double[]> notch = x => { AudioTools.NotchFilter(ref x, Rate, 1000, 1); return x; };
             Func<double[], double[]> peak = x => { AudioTools.PeakFilter(ref x, Rate, 1000, 1, 12); return x; };
+            Func<double[], double[]> narrow = x => { AudioTools.PeakFilter(ref x, Rate, 1000, 4, 12); return x; };
 
             Assert.Equal(1, After(low, 200), 1);
             Assert.True(After(low, 5000) < 0.1);
@@ -38,6 +39,8 @@ namespace Earful.Tests
             Assert.Equal(1, After(notch, 5000), 1);
             Assert.Equal(Math.Pow(10, 12 / 20.0), After(peak, 1000), 1);
             Assert.Equal(1, After(peak, 8000), 1);
+            // Q 4: a third of an octave off, little of the gain is left.
+            Assert.Equal(1.4, After(narrow, 1250), 1);
         }
 
         [Fact]

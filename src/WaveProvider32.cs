@@ -298,12 +298,13 @@ namespace Earful
                     pulse ^= 1;
                     // A named system semaphore is held while this end sounds, so that two
                     // processes using it take turns. Edges that start sound acquire it and edges
-                    // that stop sound release it.
+                    // that stop sound release it. With pulsing off none is taken, and bRef stays
+                    // false.
                     if (prev_pulse != pulse)
                     {
-                        Turn(pulse == 1);
+                        Turn(pulsed && pulse == 1);
 
-                        bRef = !bRef;
+                        bRef = pulsed && !bRef;
                         
                         if(bRef)
                         { 
@@ -317,8 +318,7 @@ namespace Earful
                     Turn(pulse == 1);
                 }
  
-                // With pulsing off the tone is always on, but the turn above still follows the
-                // pulse timing.
+                // With pulsing off the tone is always on, and no turn is taken above.
                 if(!pulsed)
                 {
                     pulse = 1;
@@ -349,9 +349,8 @@ namespace Earful
                     }
                 }
 
-                // Each edge restarts the crossfade from the last tone's settings; while muted,
-                // edges are neither crossfaded nor tracked.
-                if(!mute && prev_pulse != pulse)
+                // Each edge restarts the crossfade from the last tone's settings, muted or not.
+                if(prev_pulse != pulse)
                 {
                     blend = true;
                     window_pos = 0;
@@ -405,12 +404,13 @@ namespace Earful
         }
 
         // Takes the turn when this end starts to sound and gives it back when it stops, once
-        // each: while muted the same edge is seen again at every sample.
+        // each: Stop may give it back first, and with pulsing off the same edge is seen again at
+        // every sample. None is taken once stopped.
         private void Turn(bool on)
         {
             lock (mut)
             {
-                if (on == holding)
+                if (on == holding || (on && stopEvent))
                     return;
                 holding = on;
                 if (on && sounding++ == 0)

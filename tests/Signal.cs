@@ -65,5 +65,14 @@ namespace Earful.Tests
             }
             return 2 * Math.Sqrt(re * re + im * im) / p.Length;
         }
+
+        // Energy in the band from lowHz to highHz, from bins 5 Hz apart.
+        public static double Band(float[] x, int lowHz, int highHz, double from, double to, int rate = Rate)
+        {
+            double sum = 0;
+            for (int f = lowHz; f <= highHz; f += 5)
+                sum += Math.Pow(Level(x, f, from, to, rate), 2);
+            return sum;
+        }
     }
 }

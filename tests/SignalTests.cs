@@ -22,15 +22,6 @@ namespace Earful.Tests
             return new WaveProvider32(Rate, 1, ref vol, freq, 0, f0, v0, reference);
         }
 
-        // Energy in a band, from bins 5 Hz apart over one second.
-        static double Band(float[] x, int from, int to)
-        {
-            double sum = 0;
-            for (int f = from; f <= to; f += 5)
-                sum += Math.Pow(Signal.Level(x, f, 0.1, 1.1, Rate), 2);
-            return sum;
-        }
-
         [Fact]
         public void EachKindPutsItsEnergyWhereItShould()
         {
@@ -53,8 +44,8 @@ namespace Earful.Tests
                 w.pulsed = false;
                 w.sampleFunc = noise;
                 x = Read(w, 1.1);
-                Assert.True(Band(x, 900, 1100) > 100 * Band(x, 2500, 2700));
-                Assert.True(Band(x, 900, 1100) > 100 * Band(x, 200, 400));
+                Assert.True(Signal.Band(x, 900, 1100, 0.1, 1.1, Rate) > 100 * Signal.Band(x, 2500, 2700, 0.1, 1.1, Rate));
+                Assert.True(Signal.Band(x, 900, 1100, 0.1, 1.1, Rate) > 100 * Signal.Band(x, 200, 400, 0.1, 1.1, Rate));
             }
         }
 
@@ -77,6 +68,14 @@ namespace Earful.Tests
             float[] c = Read(continuous, 2.9);
             for (double t = 0.1; t < 2.8; t += 0.01)
                 Assert.Equal(1, Signal.Peak(c, t, t + 0.01, Rate), 2);
+
+            // A continuous reference has no turns to report.
+            var always = Player(1, reference: true);
+            always.pulsed = false;
+            int updates = 0;
+            always.OnUpdate += (o, e) => updates++;
+            Read(always, 2.9);
+            Assert.InRange(updates, 0, 1);
         }
 
         [Fact]
@@ -91,6 +90,18 @@ namespace Earful.Tests
             Assert.Equal(500, Signal.Hz(x, 3.0, 3.9, Rate), 0);
             Assert.Equal(0.5, Signal.Peak(x, 3.0, 3.9, Rate), 2);
             Assert.Equal(2, updates);
+
+            // Muted across the rising edge: the edge counts once, and the tone after it is the
+            // reference tone.
+            var m = Player(0.5, 500, f0: 1000, v0: 0.25);
+            updates = 0;
+            m.OnUpdate += (o, e) => updates++;
+            m.mute = true;
+            Read(m, 1.5);
+            m.mute = false;
+            x = Read(m, 0.4);
+            Assert.Equal(1, updates);
+            Assert.Equal(1000, Signal.Hz(x, 0, 0.35, Rate), 0);
         }
 
         [Fact]

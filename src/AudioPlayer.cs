@@ -138,6 +138,9 @@ namespace Earful
                         }
                         catch(Exception e)
                         {
+                            // A half-built output is let go, so the next call builds a new one.
+                            asioOut?.Dispose();
+                            asioOut = null;
                             MessageBox.Show(e.Message, "Audio Device Error", MessageBoxButtons.OK, MessageBoxIcon.None);
                         }
                     }
@@ -279,14 +282,16 @@ namespace Earful
                     player2.toneOverlap = settings.toneOverlap;
 
                     // ASIO driver is always active, so reset when changing frequency
-                    player.SetNewParams(player.sampleRate, 1, ref v, freq, 6, f0, v0);
-                    player2.SetNewParams(player.sampleRate, 1, ref v, freq, 6, f0, v0);
+                    player.SetNewParams(player.sampleRate, 1, ref v, freq, settings.noiseQ, f0, v0);
+                    player2.SetNewParams(player.sampleRate, 1, ref v, freq, settings.noiseQ, f0, v0);
 
                     // Player was created already
                 }
             }
-            // Handlers are attached on every call, outside the lock, so repeated calls add
-            // duplicate subscriptions. Only the left player's events are forwarded.
+            // Handlers are attached on every call, outside the lock; any earlier subscription on
+            // the same player is removed first. Only the left player's events are forwarded.
+            player.OnClip -= Player_OnClip;
+            player.OnUpdate -= Player_OnUpdate;
             player.OnClip += Player_OnClip;
             player.OnUpdate += Player_OnUpdate;
         }
@@ -305,7 +310,7 @@ namespace Earful
 
         /// <summary>
         /// The driver string holds "[WASAPI]" followed by the endpoint ID. If no active endpoint
-        /// matches, or enumeration throws, device stays null.
+        /// matches, or enumeration throws, it throws an InvalidOperationException.
         /// </summary>
         private WasapiOut GetWASAPI(string driver, ref int rate, bool bShared)
         {
@@ -332,6 +337,8 @@ namespace Earful
             catch
             {
             }
+            if (device == null)
+                throw new InvalidOperationException("No active audio output " + dev_name);
 
             AudioClientShareMode asm = bShared ? AudioClientShareMode.Shared : AudioClientShareMode.Exclusive;
 
@@ -384,6 +391,7 @@ namespace Earful
             string name = WaveOut.GetCapabilities(waveDevice).ProductName;
             var t = new NAudio.Wave.WaveOut();
             t.DeviceNumber = waveDevice;
+            t.Dispose();
             return name;
         }
 

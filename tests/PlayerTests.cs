@@ -69,11 +69,17 @@ namespace Earful.Tests
             string dir = Signal.Record();
             var s = new Settings();
             var player = new AudioPlayer { referenceDevice = true };
+            int updates = 0;
+            player.OnUpdate += (o, e) => updates++;
             player.PlayAudio(ref s, 1000, Signal.Rate, -20, Signal.Driver(0), WaveProvider32.SineFunc);
             Thread.Sleep(400);
+            updates = 0;
             // Another device named: the output that plays is retuned, none is opened.
             player.PlayAudio(ref s, 500, Signal.Rate, -6, Signal.Driver(1), WaveProvider32.SineFunc);
-            Thread.Sleep(700);
+            // The retune restarts the cycle: the end of its first fade is reported once.
+            Thread.Sleep(450);
+            Assert.Equal(1, updates);
+            Thread.Sleep(250);
             player.Stop();
 
             Assert.False(File.Exists(Path.Combine(dir, "device1.raw")));
@@ -82,6 +88,17 @@ namespace Earful.Tests
             Assert.Equal(0.1, Signal.Peak(x, 0.05, 0.3), 3);
             Assert.Equal(500, Signal.Hz(x, 0.8, 1.0), 0);
             Assert.Equal(0.501, Signal.Peak(x, 0.8, 1.0), 3);
+
+            // Noise keeps the width that the settings give it.
+            dir = Signal.Record();
+            s.noiseQ = 1;
+            var noise = new AudioPlayer { referenceDevice = true };
+            noise.PlayAudio(ref s, 1000, Signal.Rate, 0, Signal.Driver(0), WaveProvider32.WhiteFunc);
+            noise.PlayAudio(ref s, 1000, Signal.Rate, 0, Signal.Driver(0), WaveProvider32.WhiteFunc);
+            Thread.Sleep(1000);
+            noise.Stop();
+            x = Signal.Recorded(dir, 0);
+            Assert.True(Signal.Band(x, 1300, 1400, 0.4, 0.8) > 1e-3 * Signal.Band(x, 950, 1050, 0.4, 0.8));
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Earful
         // An empty box (-1) gives no device.
         static string DriverString(frmAlternateAudio form, int index)
         {
-            return index >= 0 ? form.weGuids[index] : "";
+            return index >= 0 ? form.driverStrings[index] : "";
         }
     }
 }

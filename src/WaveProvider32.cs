@@ -72,7 +72,7 @@ namespace Earful
         // last gives it back. Not a Mutex: the first buffers are read on the thread that starts
         // the output and the rest on the output's own thread.
         private static int sounding;
-        private static Semaphore mut = new Semaphore(1, 1, "Earful::Sync");
+        private static Semaphore syncSemaphore = new Semaphore(1, 1, "Earful::Sync");
         private bool holding;
         /// <summary>
         /// vol is a linear gain. f0 &gt; 0 adds an alternate reference tone at f0 with gain v0.
@@ -408,15 +408,15 @@ namespace Earful
         // every sample. None is taken once stopped.
         private void Turn(bool on)
         {
-            lock (mut)
+            lock (syncSemaphore)
             {
                 if (on == holding || (on && stopEvent))
                     return;
                 holding = on;
                 if (on && sounding++ == 0)
-                    mut.WaitOne();
+                    syncSemaphore.WaitOne();
                 else if (!on && --sounding == 0)
-                    mut.Release();
+                    syncSemaphore.Release();
             }
         }
 

@@ -38,7 +38,7 @@ namespace Earful
         public Settings settings { get; set; }
 
         // Driver strings for PlayAudio, in list order; both boxes list the same devices.
-        public List<String> weGuids;
+        public List<String> driverStrings;
 
         private void button2_Click(object sender, EventArgs e)
         {
@@ -72,7 +72,7 @@ namespace Earful
 
         private int PopulateDrivers(ComboBox cbAudio, int sel)
         {
-            weGuids = new List<String>(); // Keep track of guids
+            driverStrings = new List<String>();
             NAudio.CoreAudioApi.MMDevice defaultDev = null;
             // If any WASAPI call throws, ASIO entries already added stay, and DirectSound listing
             // still runs below.
@@ -84,7 +84,7 @@ namespace Earful
                 foreach (var asioDriverName in NAudio.Wave.AsioOut.GetDriverNames())
                 {
                     cbAudio.Items.Add("[ASIO] " + asioDriverName);
-                    weGuids.Add("[ASIO]" + asioDriverName);
+                    driverStrings.Add("[ASIO]" + asioDriverName);
                 }
                 // Includes WASAPI
                 foreach (var device in enumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active))
@@ -92,7 +92,7 @@ namespace Earful
                     if (device.DataFlow == NAudio.CoreAudioApi.DataFlow.Render)
                     {
                         var pos = cbAudio.Items.Add(string.Format("[WASAPI] {0} {1}/{2}", device.DeviceFriendlyName, device.AudioClient.MixFormat.SampleRate, device.AudioClient.MixFormat.BitsPerSample));
-                        weGuids.Add("[WASAPI]" + device.ID);
+                        driverStrings.Add("[WASAPI]" + device.ID);
                         // Picks the system default render endpoint as the initial selection.
                         if (device.ID == defaultDev.ID)
                         {
@@ -120,7 +120,7 @@ namespace Earful
                     string s = AudioPlayer.GetAudioDevice(cap.ProductName, n, ref fs, ref bits, NAudio.CoreAudioApi.DataFlow.Render);
 
                     var pos = cbAudio.Items.Add(string.Format("[DS] {0} {1}/{2}", s, fs, bits));
-                    weGuids.Add("[DS]" + cap.ProductGuid.ToString());
+                    driverStrings.Add("[DS]" + cap.ProductGuid.ToString());
                 }
             }
             catch (Exception)

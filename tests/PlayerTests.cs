@@ -21,8 +21,8 @@ namespace Earful.Tests
             form.Dispose();
             var reference = new AudioPlayer { referenceDevice = true };
             var test = new AudioPlayer();
-            reference.PlayAudio(ref s, 1000, Signal.Rate, s.refVolumeDB, form.weGuids[s.refdriver], WaveProvider32.SineFunc);
-            test.PlayAudio(ref s, 1000, Signal.Rate, s.initVolume, form.weGuids[s.driver], WaveProvider32.SineFunc);
+            reference.PlayAudio(ref s, 1000, Signal.Rate, s.refVolumeDB, form.driverStrings[s.refdriver], WaveProvider32.SineFunc);
+            test.PlayAudio(ref s, 1000, Signal.Rate, s.initVolume, form.driverStrings[s.driver], WaveProvider32.SineFunc);
             Thread.Sleep(2300);
             reference.Stop();
             test.Stop();

@@ -83,7 +83,7 @@ namespace Earful
 
                     WaveCallbackInfo callbackInfo = WaveCallbackInfo.FunctionCallback();
 
-                    SampleChannel sampleChannel = new NAudio.Wave.SampleProviders.SampleChannel(player, false);
+                    SampleChannel sampleChannel = new SampleChannel(player, false);
                     var meteringProvider = new MeteringSampleProvider(sampleChannel, freq / 10);
 
                     if (driver.StartsWith("[ASIO]"))
@@ -389,7 +389,7 @@ namespace Earful
             catch { }
 
             string name = WaveOut.GetCapabilities(waveDevice).ProductName;
-            var t = new NAudio.Wave.WaveOut();
+            var t = new WaveOut();
             t.DeviceNumber = waveDevice;
             t.Dispose();
             return name;
@@ -453,7 +453,7 @@ namespace Earful
 
         public Func<WaveProvider32, double, int, int, int, bool, double> sampleFunc
         {
-            get { return player != null ? player.sampleFunc : (Func<WaveProvider32, double, int, int, int, bool, double>)null; }
+            get { return player != null ? player.sampleFunc : null; }
             // Applies to the left player only; player2 keeps its own function.
             set { if (player != null) player.sampleFunc = value; }
         }

@@ -66,7 +66,7 @@ namespace Earful
         {
             // Scales 2 below full scale so dithered peaks stay in range, but divides by
             // 2^(bits-1). For 16 bits that is ×32766 and then ÷32768.
-            double scale = Math.Pow(2.0,(double)bits - 1.0) - 2.0;
+            double scale = Math.Pow(2.0, bits - 1.0) - 2.0;
             for (int i = 0; i < L.Length; i++)
             {
                 double dither = rand.NextDouble() - rand.NextDouble();
@@ -80,7 +80,7 @@ namespace Earful
         /// </summary>
         public static bool AddTDPFDither(float[] L, int bits, int len)
         {
-            double scale = Math.Pow(2.0, (double)(bits - 1)) - 2.0;
+            double scale = Math.Pow(2.0, bits - 1) - 2.0;
             for (int i = 0; i < len; i++)
             {
                 double dither = rand.NextDouble() - rand.NextDouble();

@@ -52,7 +52,7 @@ namespace Earful
         private BiQuadFilter filterb, filter1b, filter2b, filter3b, filter4b;
         public bool playing { get; set; } = true;
         private bool stopEvent = false;
-        private NAudio.Wave.SampleProviders.SignalGenerator pinkGenerator;
+        private SignalGenerator pinkGenerator;
 
         private int prev_pulse = 0;
 
@@ -85,7 +85,7 @@ namespace Earful
             old_freq = 0;
             old_rate = 0;
             volMultiplier = vol;
-            sampleRate = (int)sampleR;
+            sampleRate = sampleR;
             blend = false;
 
             sampleFunc = SineFunc;
@@ -117,7 +117,7 @@ namespace Earful
             float[] f = new float[1];
             w.pinkGenerator.Read(f, 0, 1);
             // Pink noise through the same five-filter chain, with a larger ×16 makeup gain.
-            return (w.filter.Transform(w.filter1.Transform(w.filter2.Transform(w.filter3.Transform(w.filter4.Transform((float)f[0]) * 16.0f)))));
+            return (w.filter.Transform(w.filter1.Transform(w.filter2.Transform(w.filter3.Transform(w.filter4.Transform(f[0]) * 16.0f)))));
         }
         public static double ThreeToneFunc(WaveProvider32 w, double phi, int sample, int sampleRate, int freq, bool mute)
         {
@@ -180,9 +180,9 @@ namespace Earful
             filter2 = filter2b = BiQuadFilter.BandPassFilterConstantPeakGain(sampleR, f, (float)q);
             filter3 = filter3b = BiQuadFilter.BandPassFilterConstantPeakGain(sampleR, f, (float)q);
             filter4 = filter4b = BiQuadFilter.BandPassFilterConstantPeakGain(sampleR, f, (float)q);
-            pinkGenerator = new NAudio.Wave.SampleProviders.SignalGenerator(sampleR, 1);
+            pinkGenerator = new SignalGenerator(sampleR, 1);
 
-            pinkGenerator.Type = NAudio.Wave.SampleProviders.SignalGeneratorType.Pink;
+            pinkGenerator.Type = SignalGeneratorType.Pink;
            
             if(f0 > 0)
             {

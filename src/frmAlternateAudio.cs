@@ -81,7 +81,7 @@ namespace Earful
                 var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
                 defaultDev = enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia);
                 // ASIO
-                foreach (var asioDriverName in NAudio.Wave.AsioOut.GetDriverNames())
+                foreach (var asioDriverName in AsioOut.GetDriverNames())
                 {
                     cbAudio.Items.Add("[ASIO] " + asioDriverName);
                     driverStrings.Add("[ASIO]" + asioDriverName);

@@ -2,7 +2,6 @@ using System;
 using NAudio.Wave;
 using NAudio.Dsp;
 using System.Windows.Forms;
-using System.ComponentModel;
 using System.Runtime.InteropServices;
 using NAudio.Wave.SampleProviders;
 using NAudio.Wave.Asio;
@@ -76,15 +75,12 @@ namespace Earful
                 // players of the open one are retuned below.
                 if(waveOut == null && asioOut == null && wasapiOut == null)
                 {
-                    // Created before the driver is known so that the metering chain below has a
-                    // source; each backend branch replaces it.
+                    // Created before the driver is known, so that a player exists for any driver
+                    // string; each backend branch replaces it.
                     player = new WaveProvider32(rate, 1, ref v, freq, settings.noiseQ, f0, v0, referenceDevice);
                     player.sampleFunc = func;
 
                     WaveCallbackInfo callbackInfo = WaveCallbackInfo.FunctionCallback();
-
-                    SampleChannel sampleChannel = new SampleChannel(player, false);
-                    var meteringProvider = new MeteringSampleProvider(sampleChannel, freq / 10);
 
                     if (driver.StartsWith("[ASIO]"))
                     {
@@ -93,8 +89,6 @@ namespace Earful
                             // Strips the six-character "[ASIO]" prefix, leaving the driver name.
                             driver = driver.Substring(6);
                             asioOut = new AsioOut(driver);
-
-                            MMDeviceEnumerator devEnum = new MMDeviceEnumerator();
 
                             var asioDriver = AsioDriver.GetAsioDriverByName(asioOut.DriverName);
 
@@ -173,7 +167,6 @@ namespace Earful
                                 // get error code
                                 try
                                 {
-                                    var lastError = new Win32Exception(Marshal.GetLastWin32Error());
                                     Marshal.ThrowExceptionForHR(e.HResult);
                                 }
                                 catch(Exception e2)
@@ -329,7 +322,6 @@ namespace Earful
                         // The rate follows the endpoint's shared mix format even when exclusive
                         // mode is requested.
                         rate = device.AudioClient.MixFormat.SampleRate;
-                        int bits = device.AudioClient.MixFormat.BitsPerSample;
                     }
                 }
             
@@ -388,11 +380,7 @@ namespace Earful
             }
             catch { }
 
-            string name = WaveOut.GetCapabilities(waveDevice).ProductName;
-            var t = new WaveOut();
-            t.DeviceNumber = waveDevice;
-            t.Dispose();
-            return name;
+            return WaveOut.GetCapabilities(waveDevice).ProductName;
         }
 
         private object lock_it = new object();

@@ -43,13 +43,6 @@ namespace Earful
         // bandwidth = log2((2q2+1)/(2q2) + sqrt(((2q2 + 1) ^ 2) / ((2q2) ^ 2) - 1))
         public static bool PeakFilter(ref double[] L, int freq, double center, double q, double db)
         {
-            // Despite its name, this holds (2q²+1)/(2q²), not an octave count; for q = 1 it is
-            // 1.5.
-            double octaves = (2.0 * q * q + 1) / (2 * q * q);
-            // acosh of that value over ln 2. For q = 1: ln(1.5 + √1.25)/ln 2 ≈ 1.39 octaves. The
-            // filter itself takes Q.
-            double bandwidth = Math.Log(octaves + Math.Sqrt(octaves * octaves - 1.0))/Math.Log(2.0);
-
             BiQuadFilter filter = BiQuadFilter.PeakingEQ(freq, (float)center, (float)q, (float)db);
 
             for (int i = 0; i < L.Length; i++)

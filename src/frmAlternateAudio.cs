@@ -55,14 +55,13 @@ namespace Earful
             settings.wasapiRefExclusive = false;
             settings.wasapiExclusive = false;
             // An unparsable entry keeps the previous volume rather than writing 0.
-            double n = settings.refVolumeDB;
+            double n;
             if (double.TryParse(txtRefVolume.Text, out n))
             {
                 settings.refVolumeDB = n;
             }
-            // If parsing fails, TryParse sets n to 0 but the stored value is untouched. The box
-            // shows a percentage and the setting holds a fraction, e.g. 50 becomes 0.5.
-            n = settings.toneOverlap;
+            // The same for the overlap. The box shows a percentage and the setting holds a
+            // fraction, e.g. 50 becomes 0.5.
             if (double.TryParse(txtOverlap.Text, out n))
             {
                 settings.toneOverlap = n / 100;
@@ -119,7 +118,7 @@ namespace Earful
                     // GetAudioDevice replaces them.
                     string s = AudioPlayer.GetAudioDevice(cap.ProductName, n, ref fs, ref bits, NAudio.CoreAudioApi.DataFlow.Render);
 
-                    var pos = cbAudio.Items.Add(string.Format("[DS] {0} {1}/{2}", s, fs, bits));
+                    cbAudio.Items.Add(string.Format("[DS] {0} {1}/{2}", s, fs, bits));
                     driverStrings.Add("[DS]" + cap.ProductGuid.ToString());
                 }
             }

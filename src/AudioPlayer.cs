@@ -193,9 +193,9 @@ namespace Earful
                         // WASAPI tends to only play two channels, so will make two mono sample providers
                         // playing the same thing (just in case we want to compare target and DUT 
                         // on different channels (left/right) later on) 
-                        SampleChannel samp2 = new SampleChannel(player, false);
-                        SampleChannel samp3 = new SampleChannel(player2, false);
-                        var multiplex = new MultiplexingWaveProvider(new IWaveProvider[] { samp2.ToWaveProvider(), samp3.ToWaveProvider() }, 2);
+                        SampleChannel left = new SampleChannel(player, false);
+                        SampleChannel right = new SampleChannel(player2, false);
+                        var multiplex = new MultiplexingWaveProvider(new IWaveProvider[] { left.ToWaveProvider(), right.ToWaveProvider() }, 2);
 
                         wasapiOut.Init(multiplex);
 
@@ -242,9 +242,9 @@ namespace Earful
                         else if (channels == 2)
                             player.sampleFunc = null;
 
-                        SampleChannel samp2 = new SampleChannel(player, false);
-                        SampleChannel samp3 = new SampleChannel(player2, false);
-                        var multiplex = new MultiplexingWaveProvider(new IWaveProvider[] { samp2.ToWaveProvider(),samp3.ToWaveProvider() }, 2);
+                        SampleChannel left = new SampleChannel(player, false);
+                        SampleChannel right = new SampleChannel(player2, false);
+                        var multiplex = new MultiplexingWaveProvider(new IWaveProvider[] { left.ToWaveProvider(),right.ToWaveProvider() }, 2);
 
                         waveOut = new WaveOut(callbackInfo);
                         waveOut.DeviceNumber = waveDevice;

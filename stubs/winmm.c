@@ -16,7 +16,6 @@
 #include <time.h>
 
 #define MMSYSERR_BADDEVICEID 2
-#define MMSYSERR_INVALHANDLE 5
 #define WHDR_DONE 1
 #define WHDR_PREPARED 2
 #define WHDR_INQUEUE 16
@@ -201,8 +200,6 @@ uint32_t waveOutReset(wave *w)
 /* Does not wait for the playing thread, which frees the device when it sees the close. */
 uint32_t waveOutClose(wave *w)
 {
-    if (!w)
-        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&w->lock);
     w->closing = 1;
     pthread_cond_signal(&w->wake);
